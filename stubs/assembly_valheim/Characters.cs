@@ -153,11 +153,13 @@ public class PlayerProfile
     /// <summary>The character's saved data: skills and custom data.</summary>
     internal readonly Dictionary<Skills.SkillType, (float level, float accumulator)> m_skills = new Dictionary<Skills.SkillType, (float, float)>();
     internal readonly Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    /// <summary>Time since the character's last death, so a character spawned again keeps its soft-death period.</summary>
+    internal float m_hardDeathTimer = 999999f;
     public readonly Dictionary<PlayerStatType, float> m_playerStats = new Dictionary<PlayerStatType, float>();
     /// <summary>Whether the next save succeeds (a full disk, say, makes it fail).</summary>
     public bool m_canSave = true;
     public int m_saveCount;
-    /// <summary>The helmet the character wears, shown at character select.</summary>
+    /// <summary>The helmet the character wears: put on when it spawns, shown at character select.</summary>
     public string m_previewHelmet;
 
     public PlayerProfile(string name, long playerID) { m_playerName = name; m_playerID = playerID; }
@@ -243,11 +245,14 @@ public class Player : Humanoid
         if (m_skills != null) foreach (var s in m_skills.GetSkillList()) profile.m_skills[s.m_info.m_skill] = (s.m_level, s.m_accumulator);
         profile.m_customData.Clear();
         foreach (var p in m_customData) profile.m_customData[p.Key] = p.Value;
+        profile.m_hardDeathTimer = m_hardDeathTimer;
     }
 
     public void Load(PlayerProfile profile)
     {
         m_customData = new Dictionary<string, string>(profile.m_customData);
+        m_hardDeathTimer = profile.m_hardDeathTimer;
+        if (!HardDeath()) GetSEMan().AddStatusEffect(SEMan.s_statusEffectSoftDeath, m_hardDeathCooldown - m_hardDeathTimer);
         if (m_skills == null) return;
         foreach (var p in profile.m_skills) { var s = m_skills.GetSkill(p.Key); s.m_level = p.Value.level; s.m_accumulator = p.Value.accumulator; }
     }
@@ -301,7 +306,8 @@ public class Skills : MonoBehaviour
     }
 
     public List<SkillDef> m_skills = new List<SkillDef>();
-    public float m_DeathLowerFactor = 0.25f;
+    /// <summary>Share lost on death at the world's normal setting (5%).</summary>
+    public float m_DeathLowerFactor = 0.05f;
     private readonly Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
     private Player m_player;
 

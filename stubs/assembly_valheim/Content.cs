@@ -87,7 +87,7 @@ public class Content
         var c = new Content();
         c.m_holder = new GameObject("_Prefabs");
         c.m_holder.SetActive(false);
-        c.m_holder.transform.SetParent(GameWorld.Root.transform, false);
+        Object.DontDestroyOnLoad(c.m_holder);
         c.BuildItems();
         c.BuildPieces();
         c.BuildCreatures();
@@ -125,6 +125,9 @@ public class Content
         var visual = new GameObject("New");
         visual.transform.SetParent(chest.transform, false);
         Visual(visual, "woodchest", new Vector3(1.2f, 0.8f, 0.8f), "Custom/Piece", "woodchest", new Color(0.6f, 0.4f, 0.2f));
+        // The chest's collider belongs to its model under New.
+        Object.DestroyImmediate(chest.GetComponent<BoxCollider>());
+        visual.transform.Find("woodchest").gameObject.AddComponent<BoxCollider>().size = new Vector3(1.2f, 0.8f, 0.8f);
         Visual(chest, "floor_2x2_snow", new Vector3(2f, 0.05f, 2f), "Custom/Piece", "snow", Color.white);
         chest.AddComponent<Container>();
         var workbench = PieceObject("piece_workbench", "$piece_workbench", WearNTear.MaterialType.Wood);
@@ -168,6 +171,14 @@ public class Content
         PlayerPrefab.GetComponent<Player>().m_health = 100f;
         Prefabs.Add(PlayerPrefab);
 
+        // An armour stand shows a character's gear (so its visuals are a player's) on a stand.
+        var stand = Prefab("ArmorStand", LayerMask.NameToLayer("piece"), typeof(ZNetView), typeof(VisEquipment));
+        var standVis = stand.GetComponent<VisEquipment>();
+        standVis.m_isPlayer = standVis.m_isArmorStand = true;
+        standVis.m_helmet = new GameObject("Helmet").transform;
+        standVis.m_helmet.SetParent(stand.transform, false);
+        Prefabs.Add(stand);
+
         var boar = Prefab("Boar", LayerMask.NameToLayer("character"), typeof(ZNetView), typeof(Character), typeof(Tameable), typeof(MonsterAI), typeof(CapsuleCollider));
         boar.GetComponent<Character>().m_name = "$enemy_boar";
         boar.GetComponent<Tameable>().m_tamingTime = 600f;
@@ -182,12 +193,12 @@ public class Content
         return typeof(T) == typeof(RectTransform) ? (T)(Component)go.transform : go.AddComponent<T>();
     }
 
-    /// <summary>A key hint row: a key box and a title label.</summary>
+    /// <summary>A key hint row: a key box (its key in plain UI text) and the row's one TMP label, its title.</summary>
     private static GameObject HintRow(Transform parent, string name, string key, string title)
     {
         var row = UI<RectTransform>(parent, name).gameObject;
         var box = UI<Image>(row.transform, "key_bkg");
-        UI<TextMeshProUGUI>(box.transform, "Key").text = key;
+        UI<Text>(box.transform, "Key").text = key;
         UI<TextMeshProUGUI>(row.transform, "Text").text = Localization.instance.Localize(title);
         return row;
     }

@@ -23,13 +23,15 @@ public class Game : MonoBehaviour
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
     public void SetPlayerProfile(PlayerProfile profile) => m_playerProfile = profile;
 
-    /// <summary>Makes the profile's character in the world as the local player and reads its saved data back.</summary>
+    /// <summary>Makes the profile's character in the world as the local player and reads its saved data back, its helmet on.</summary>
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
         var player = Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity).GetComponent<Player>();
         player.SetPlayerID(m_playerProfile.GetPlayerID(), m_playerProfile.GetName());
         Player.m_localPlayer = player;
         m_playerProfile.LoadPlayerData(player);
+        var helmet = m_playerProfile.m_previewHelmet != null ? ObjectDB.instance?.GetItemPrefab(m_playerProfile.m_previewHelmet) : null;
+        if (helmet != null) player.EquipItem(helmet.GetComponent<ItemDrop>().m_itemData.Clone(), false);
         player.OnSpawned(false);
         return player;
     }
@@ -43,6 +45,8 @@ public class Game : MonoBehaviour
 public static class GameWorld
 {
     public static GameObject Root { get; private set; }
+    /// <summary>The prefabs are the game's assets: made once, they outlive every world.</summary>
+    private static Content s_content;
 
     /// <summary>Starts a world: a client with a local player for the profile, or a dedicated server without one.</summary>
     public static Player Start(string gameRoot, bool dedicated, PlayerProfile profile = null, long worldUid = 1234567L)
@@ -60,7 +64,7 @@ public static class GameWorld
         Root.AddComponent<ZoneSystem>();
         Root.AddComponent<Pathfinding>();
         Root.AddComponent<MaterialMan>();
-        var content = Content.Build();
+        var content = s_content ??= Content.Build();
         var db = Root.AddComponent<ObjectDB>();
         db.m_items.AddRange(content.Items);
         var scene = Root.AddComponent<ZNetScene>();
@@ -72,8 +76,18 @@ public static class GameWorld
         Root.SetActive(true);
         Engine.Frame();
         if (dedicated) return null;
-        game.SetPlayerProfile(profile ?? new PlayerProfile("Tester", 12345L));
+        game.SetPlayerProfile(profile ?? DefaultProfile());
         return game.SpawnPlayer(Vector3.zero);
+    }
+
+    /// <summary>The character played when no profile is given: one that has learned a few skills.</summary>
+    private static PlayerProfile DefaultProfile()
+    {
+        var profile = new PlayerProfile("Tester", 12345L);
+        profile.m_skills[Skills.SkillType.Swords] = (20f, 0f);
+        profile.m_skills[Skills.SkillType.WoodCutting] = (12f, 0f);
+        profile.m_skills[Skills.SkillType.Run] = (8f, 0f);
+        return profile;
     }
 
     /// <summary>Ends the world: every object goes, the singletons are cleared.</summary>
