@@ -267,7 +267,9 @@ namespace Tests
             var zdo = Zdo(hive);
             zdo.Set(ZDOVars.s_level, 3);
             zdo.Set("beeswax_count", 4);
+            int effects = EffectList.s_created.Count;
             Assert.True(hive.Interact(player, false, false));
+            Assert.Single(EffectList.s_created.Skip(effects), e => e.name.StartsWith("vfx_beehive_extract"));
             Assert.Equal(3, ItemDrop.GetInstances().Count(d => d.name == "Honey(Clone)"));
             Assert.Equal(new[] { 4 }, WaxDrops().Select(d => d.m_itemData.m_stack));
             Assert.Equal(0, zdo.GetInt(ZDOVars.s_level));

@@ -57,7 +57,7 @@ namespace Tests
             int logged = GameFixture.Log.Count;
             With(0f, () => InventoryGui.instance.CraftUpgrade(player, item), brk, reduce, lost);
             Assert.Equal(message, LastMessage);
-            if (quality == 0) Assert.Empty(player.GetInventory().GetAllItems());
+            if (quality == 0) Assert.DoesNotContain(item, player.GetInventory().GetAllItems());
             else
             {
                 Assert.Same(item, player.GetInventory().GetItemAt(3, 2));
@@ -81,7 +81,7 @@ namespace Tests
             if (mode == 2)
                 for (int y = 0; y < 4; y++)
                     for (int x = 0; x < 8; x++)
-                        if (x != 3 || y != 2) Give(player, 1, x, y);
+                        if ((x != 3 || y != 2) && inventory.GetItemAt(x, y) == null) Give(player, 1, x, y);
             var item = Give(player, 2);
             item.m_durability = 10f;
             item.m_cheated = true;

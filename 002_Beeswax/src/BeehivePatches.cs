@@ -171,7 +171,9 @@ internal static class BeehivePatches
     [HarmonyPatch(typeof(Beehive), nameof(Beehive.RPC_Extract))]
     private static class ExtractPatch
     {
-        private static void Postfix(Beehive __instance)
+        private static void Prefix(Beehive __instance, out int __state) => __state = GetHoneyLevel(__instance);
+
+        private static void Postfix(Beehive __instance, int __state)
         {
             if (!IsHoneyBeehive(__instance)) return;
 
@@ -188,9 +190,9 @@ internal static class BeehivePatches
             SpawnBeeswax(__instance, count);
             nview.GetZDO().Set(BeeswaxCountKey, 0);
 
-            // Plays the effect only when wax came out alone, since a honey extract already plays
-            // its own.
-            if (GetHoneyLevel(__instance) <= 0)
+            // Plays the effect only when wax came out alone (no honey before the extract), since a
+            // honey extract already plays its own.
+            if (__state <= 0)
                 ApplySound.Play(__instance.m_spawnEffect, __instance.m_spawnPoint.position);
         }
 

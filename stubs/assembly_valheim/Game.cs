@@ -77,7 +77,10 @@ public static class GameWorld
         Engine.Frame();
         if (dedicated) return null;
         game.SetPlayerProfile(profile ?? DefaultProfile());
-        return game.SpawnPlayer(Vector3.zero);
+        var player = game.SpawnPlayer(Vector3.zero);
+        // The default character also holds an item that can be refined at the forge.
+        if (profile == null) player.GetInventory().AddItem("SwordIron", 1, 1, 0, 12345L, "Tester", new Vector2i(7, 3), false, false, false);
+        return player;
     }
 
     /// <summary>The character played when no profile is given: one that has learned a few skills.</summary>
