@@ -32,7 +32,6 @@ namespace BepInEx.Configuration
         public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
         public bool ContainsKey(ConfigDefinition key) => m_entries.ContainsKey(key);
         public bool Remove(ConfigDefinition key) => m_entries.Remove(key);
@@ -88,7 +87,6 @@ namespace BepInEx.Configuration
             {
                 SaveOnConfigSet = save;
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>Writes every bound entry with its description, and the orphaned values, by sorted section.</summary>

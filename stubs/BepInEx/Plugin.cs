@@ -18,7 +18,6 @@ namespace BepInEx
 
         public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
-        public static string PluginPath { get; private set; }
         public static string ProcessName { get; private set; }
 
         /// <summary>Points the paths at root/BepInEx and creates its config folder.</summary>
@@ -32,7 +31,6 @@ namespace BepInEx
         {
             BepInExRootPath = Path.Combine(Path.GetFullPath(root), "BepInEx");
             ConfigPath = Path.Combine(BepInExRootPath, "config");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
             ProcessName = processName;
         }
     }

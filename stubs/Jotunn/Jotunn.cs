@@ -162,12 +162,10 @@ namespace Jotunn.Managers
     public class CommandManager
     {
         public static CommandManager Instance { get; } = new CommandManager();
-        public readonly List<ConsoleCommand> CustomCommands = new List<ConsoleCommand>();
 
         /// <summary>Registers the command with the game's console: typing its name runs it.</summary>
         public void AddConsoleCommand(ConsoleCommand cmd)
         {
-            CustomCommands.Add(cmd);
             new Terminal.ConsoleCommand(cmd.Name, cmd.Help, args => cmd.Run(args.Args.Skip(1).ToArray(), args.Context), cmd.IsCheat);
         }
     }

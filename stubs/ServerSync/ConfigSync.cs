@@ -10,7 +10,6 @@ namespace ServerSync
     public abstract class OwnConfigEntryBase
     {
         public abstract ConfigEntryBase BaseConfig { get; }
-        public bool SynchronizedConfig = true;
     }
 
     public class SyncedConfigEntry<T> : OwnConfigEntryBase
@@ -23,7 +22,6 @@ namespace ServerSync
 
     public class ConfigSync
     {
-        public static readonly List<ConfigSync> configSyncs = new List<ConfigSync>();
         public readonly string Name;
         public string DisplayName;
         public string CurrentVersion;
@@ -35,7 +33,7 @@ namespace ServerSync
         private readonly Dictionary<ConfigEntryBase, object> m_serverValues = new Dictionary<ConfigEntryBase, object>();
         private bool m_restoring;
 
-        public ConfigSync(string name) { Name = name; configSyncs.Add(this); }
+        public ConfigSync(string name) { Name = name; }
 
         /// <summary>The source of truth where the game is a server or there is no network.</summary>
         public bool IsSourceOfTruth => ZNet.instance == null || ZNet.instance.IsServer();

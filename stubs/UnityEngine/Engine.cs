@@ -1,6 +1,6 @@
 // Stand-in of the engine's (Unity's) player loop, which the host and the tests call: Time, Awake on
 // creation, Start before the first Update, Update and LateUpdate on active behaviours, coroutines,
-// deferred Destroy and OnDestroy. Also Debug, Application and Random.
+// deferred Destroy and OnDestroy. Also Debug and Random.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,10 +19,8 @@ namespace UnityEngine
         public static void Frame(float deltaTime = 1f / 60f)
         {
             Time.deltaTime = deltaTime;
-            Time.unscaledDeltaTime = deltaTime;
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
-            Time.realtimeSinceStartup += deltaTime;
             Time.frameCount++;
             var behaviours = SceneObjects.ToArray().Where(g => !Object.IsNull(g) && g.activeInHierarchy)
                 .SelectMany(g => g.m_components.OfType<Behaviour>()).ToArray();
@@ -113,11 +111,7 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     public static class Debug
@@ -130,23 +124,13 @@ namespace UnityEngine
         public static void LogException(Exception e) => Sink($"[Unity:Exception] {e}");
     }
 
-    public static class Application
-    {
-        public static bool isBatchMode => true;
-        public static string productName { get; set; } = "";
-        public static string version => "stand-in";
-        public static bool isPlaying => true;
-    }
-
     public static class Random
     {
         private static System.Random s_random = new System.Random(1);
-        public static void InitState(int seed) => s_random = new System.Random(seed);
         public static float value => (float)s_random.NextDouble();
         public static float Range(float min, float max) => min + (float)s_random.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : s_random.Next(min, max);
         public static Vector2 insideUnitCircle { get { double a = s_random.NextDouble() * Math.PI * 2, r = Math.Sqrt(s_random.NextDouble()); return new Vector2((float)(Math.Cos(a) * r), (float)(Math.Sin(a) * r)); } }
-        public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
         public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 }

@@ -34,8 +34,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => Held.ContainsKey(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-        public static bool anyKey => Held.Count > 0;
-        public static bool anyKeyDown => Down.Count > 0;
     }
 
     public static class PlayerPrefs
@@ -65,9 +63,6 @@ namespace UnityEngine
         public static float GetFloat(string key, float defaultValue = 0f) => Values.TryGetValue(key, out var v) && float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : defaultValue;
         public static void SetFloat(string key, float value) => Values[key] = value.ToString(CultureInfo.InvariantCulture);
         public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out var v) ? v : defaultValue;
-        public static void SetString(string key, string value) => Values[key] = value;
-        public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) => Values.Remove(key);
         public static void Save()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FilePath)));

@@ -9,12 +9,10 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public RequireComponent(Type t) { } }
 
     public class Object
     {
@@ -24,7 +22,6 @@ namespace UnityEngine
         private string m_name = "";
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_instanceId;
         public override int GetHashCode() => m_instanceId;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
@@ -137,10 +134,8 @@ namespace UnityEngine
         public Transform transform => m_transform;
         public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => !m_destroyed && m_activeSelf && (m_transform.parent == null || m_transform.parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -163,7 +158,6 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.m_gameObject = this;
             m_components.Add(c);
-            c.OnAdded();
             if (activeInHierarchy) Engine.Awaken(c);
             return c;
         }
@@ -233,9 +227,6 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
         public override string name { get => m_gameObject?.name ?? ""; set { if (m_gameObject != null) m_gameObject.name = value; } }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-        public bool CompareTag(string t) => gameObject.CompareTag(t);
-        internal virtual void OnAdded() { }
 
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
@@ -267,7 +258,6 @@ namespace UnityEngine
             get => m_enabled;
             set { if (m_enabled == value) return; m_enabled = value; if (m_awoken && gameObject.activeInHierarchy) Engine.Call(this, value ? "OnEnable" : "OnDisable"); }
         }
-        public bool isActiveAndEnabled => m_enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -279,11 +269,6 @@ namespace UnityEngine
             co.Step();
             return co;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.m_done = true; }
-        public void StopAllCoroutines() { foreach (var c in Engine.Coroutines) if (c.m_owner == this) c.m_done = true; }
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
-        private IEnumerator InvokeLater(string methodName, float time) { yield return new WaitForSeconds(time); Engine.Call(this, methodName); }
-        public void CancelInvoke() { }
     }
 
     public class YieldInstruction { }
@@ -292,7 +277,6 @@ namespace UnityEngine
         internal readonly float m_seconds;
         public WaitForSeconds(float seconds) { m_seconds = seconds; }
     }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public sealed class Coroutine : YieldInstruction
     {
@@ -359,7 +343,7 @@ namespace UnityEngine
         private static GameObject CreateShell(GameObject source, Dictionary<Object, Object> map)
         {
             var types = source.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes;
-            var go = new GameObject(source.name, types) { layer = source.layer, tag = source.tag };
+            var go = new GameObject(source.name, types) { layer = source.layer };
             go.m_activeSelf = source.m_activeSelf;
             map[source] = go;
             map[source.transform] = go.transform;

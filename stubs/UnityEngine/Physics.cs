@@ -34,13 +34,6 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public override Bounds bounds { get { float r = radius * Math.Max(transform.lossyScale.x, Math.Max(transform.lossyScale.y, transform.lossyScale.z)); return new Bounds(transform.TransformPoint(center), Vector3.one * r * 2f); } }
-    }
-
     public class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }
@@ -49,23 +42,11 @@ namespace UnityEngine
         public override Bounds bounds => new Bounds(transform.TransformPoint(center), new Vector3(radius * 2, height, radius * 2));
     }
 
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public override Bounds bounds => sharedMesh == null ? base.bounds : new Bounds(transform.TransformPoint(sharedMesh.bounds.center), Vector3.Scale(sharedMesh.bounds.size, transform.lossyScale));
-    }
-
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void AddForce(Vector3 force) => velocity += force / mass;
-        public void Sleep() { velocity = Vector3.zero; }
     }
 
     public struct RaycastHit
@@ -75,7 +56,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public struct LayerMask
@@ -92,7 +72,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(Names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
         public static int GetMask(params string[] names)
         {
             int mask = 0;
@@ -132,9 +111,6 @@ namespace UnityEngine
             }
             return hitInfo.collider != null;
         }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
-            Linecast(origin, origin + direction.normalized * maxDistance, out hitInfo, layerMask);
 
         /// <summary>Slab test of a segment start + dir * t, t in [0, 1], against a box.</summary>
         private static bool Intersect(Bounds b, Vector3 start, Vector3 dir, out float t)

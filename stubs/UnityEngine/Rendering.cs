@@ -15,7 +15,6 @@ namespace UnityEngine
             if (!Shaders.TryGetValue(name, out var s)) Shaders[name] = s = new Shader { name = name };
             return s;
         }
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -33,7 +32,6 @@ namespace UnityEngine
             name = source.name; shader = source.shader; CopyPropertiesFromMaterial(source);
         }
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
 
         public void CopyPropertiesFromMaterial(Material source)
         {
@@ -46,9 +44,7 @@ namespace UnityEngine
         internal override Object CloneAsset() => new Material(this);
 
         public bool HasProperty(string n) => m_properties.Contains(n);
-        public bool HasFloat(string n) => m_properties.Contains(n);
         public bool HasColor(string n) => m_properties.Contains(n);
-        public bool HasTexture(string n) => m_properties.Contains(n);
         public float GetFloat(string n) => m_floats.TryGetValue(n, out var v) ? v : 0f;
         public void SetFloat(string n, float v) { m_properties.Add(n); m_floats[n] = v; }
         public int GetInt(string n) => (int)GetFloat(n);
@@ -58,11 +54,9 @@ namespace UnityEngine
         public Texture GetTexture(string n) => m_textures.TryGetValue(n, out var v) ? v : null;
         public void SetTexture(string n, Texture v) { m_properties.Add(n); m_textures[n] = v; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public void EnableKeyword(string k) => m_keywords.Add(k);
         public void DisableKeyword(string k) => m_keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => m_keywords.Contains(k);
-        public string[] shaderKeywords { get => m_keywords.ToArray(); set => m_keywords = new HashSet<string>(value ?? new string[0]); }
     }
 
     public sealed class MaterialPropertyBlock
@@ -71,7 +65,6 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => m_values[n] = c;
         public void SetFloat(string n, float f) => m_values[n] = f;
         public void Clear() => m_values.Clear();
-        public bool isEmpty => m_values.Count == 0;
     }
 
     public class Renderer : Component
@@ -79,9 +72,6 @@ namespace UnityEngine
         private Material[] m_sharedMaterials = new Material[0];
         private bool m_ownsMaterials;
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
-        public int sortingOrder { get; set; }
-        public bool shadowCastingMode { get; set; }
 
         public Material[] sharedMaterials { get => (Material[])m_sharedMaterials.Clone(); set { m_sharedMaterials = (Material[])(value ?? new Material[0]).Clone(); m_ownsMaterials = false; } }
         public Material sharedMaterial { get => m_sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
@@ -106,20 +96,17 @@ namespace UnityEngine
         {
             get
             {
-                var mesh = GetComponent<MeshFilter>()?.sharedMesh ?? (this as SkinnedMeshRenderer)?.sharedMesh;
+                var mesh = GetComponent<MeshFilter>()?.sharedMesh;
                 var b = mesh != null ? mesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
                 return new Bounds(transform.TransformPoint(b.center), Vector3.Scale(b.size, transform.lossyScale));
             }
         }
         public void SetPropertyBlock(MaterialPropertyBlock block) { PropertyBlock = block; }
-        public void GetPropertyBlock(MaterialPropertyBlock block) { }
         internal MaterialPropertyBlock PropertyBlock;
     }
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
     public class TrailRenderer : Renderer { }
     public class LineRenderer : Renderer { }
-    public class ParticleSystemRenderer : Renderer { }
 
     public class MeshFilter : Component
     {
@@ -127,24 +114,15 @@ namespace UnityEngine
         public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
-    public enum IndexFormat { UInt16, UInt32 }
-
     public class Mesh : Object
     {
         private Vector3[] m_vertices = new Vector3[0];
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set { m_vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
         public Vector3[] normals { get; set; } = new Vector3[0];
-        public Vector4[] tangents { get; set; } = new Vector4[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public int[] triangles { get; set; } = new int[0];
-        public IndexFormat indexFormat { get; set; }
         public int vertexCount => m_vertices.Length;
         public Bounds bounds { get; set; }
-        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetNormals(List<Vector3> v) => normals = v.ToArray();
-        public void SetUVs(int channel, List<Vector2> v) => uv = v.ToArray();
-        public void SetTriangles(int[] t, int submesh) => triangles = t;
-        public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
         public void RecalculateBounds()
         {
             if (m_vertices.Length == 0) { bounds = default; return; }
@@ -152,9 +130,7 @@ namespace UnityEngine
             foreach (var v in m_vertices) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
             var b = new Bounds(); b.SetMinMax(min, max); bounds = b;
         }
-        public void RecalculateNormals() { if (normals.Length != m_vertices.Length) normals = new Vector3[m_vertices.Length]; }
         public void RecalculateTangents() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
@@ -169,7 +145,6 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; }
     }
 
     public class Texture2D : Texture
@@ -238,22 +213,5 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
             new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture?.name ?? "" };
-    }
-
-    public class Camera : Behaviour
-    {
-        public static Camera main { get; set; }
-        public float fieldOfView { get; set; } = 60f;
-        public RenderTexture targetTexture { get; set; }
-    }
-
-    public class Light : Behaviour { }
-    public class Animator : Behaviour
-    {
-        private readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
-        public void SetBool(string n, bool v) => m_values[n] = v;
-        public bool GetBool(string n) => m_values.TryGetValue(n, out var v) && (bool)v;
-        public void SetTrigger(string n) => m_values[n] = true;
-        public void SetFloat(string n, float v) => m_values[n] = v;
     }
 }

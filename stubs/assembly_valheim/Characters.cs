@@ -18,15 +18,12 @@ public class Character : MonoBehaviour
     public bool m_onGround = true;
     public bool m_staggering;
     public bool m_blocking;
-    public static readonly List<Character> s_characters = new List<Character>();
 
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_zanim = GetComponent<ZSyncAnimation>();
-        s_characters.Add(this);
     }
-    protected virtual void OnDestroy() => s_characters.Remove(this);
     protected virtual void Update() => m_seman.Update(Time.deltaTime);
 
     public float GetHealth() => m_health;
@@ -39,7 +36,6 @@ public class Character : MonoBehaviour
     public virtual bool IsTamed() => GetComponent<Tameable>()?.IsTamed() ?? false;
     public SEMan GetSEMan() => m_seman;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
-    public string GetHoverName() => Localization.instance?.Localize(m_name) ?? m_name;
 
     /// <summary>Takes the hit's damage; a hit that leaves no health kills.</summary>
     public void Damage(HitData hit)
@@ -67,7 +63,6 @@ public class Humanoid : Character
     protected VisEquipment m_visEquipment;
     protected GameObject m_hovering;
     protected bool m_inAttack;
-    public readonly List<Character> m_attackHits = new List<Character>();
 
     protected override void Awake()
     {
@@ -140,7 +135,7 @@ public class Humanoid : Character
         hit.SetAttacker(this);
         var wear = m_hovering != null ? m_hovering.GetComponentInParent<WearNTear>() : null;
         if (wear != null) wear.Damage(hit);
-        else if (target != null) { target.Damage(hit); m_attackHits.Add(target); }
+        else if (target != null) target.Damage(hit);
         m_inAttack = false;
         return true;
     }
@@ -158,7 +153,6 @@ public class PlayerProfile
     public readonly Dictionary<PlayerStatType, float> m_playerStats = new Dictionary<PlayerStatType, float>();
     /// <summary>Whether the next save succeeds (a full disk, say, makes it fail).</summary>
     public bool m_canSave = true;
-    public int m_saveCount;
     /// <summary>The helmet the character wears: put on when it spawns, shown at character select.</summary>
     public string m_previewHelmet;
 
@@ -172,9 +166,7 @@ public class PlayerProfile
     public bool Save()
     {
         if (Player.m_localPlayer != null && Player.m_localPlayer.GetPlayerID() == m_playerID) SavePlayerData(Player.m_localPlayer);
-        if (!m_canSave) return false;
-        m_saveCount++;
-        return true;
+        return m_canSave;
     }
     public void IncrementStat(PlayerStatType stat, float amount) => m_playerStats[stat] = (m_playerStats.TryGetValue(stat, out var v) ? v : 0f) + amount;
 }
@@ -184,7 +176,6 @@ public enum PlayerStatType { Deaths, CraftsOrUpgrades, Builds, Jumps, Cheats, En
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
-    public static readonly List<Player> s_players = new List<Player>();
     private Skills m_skills;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     private long m_playerID;
@@ -199,9 +190,8 @@ public class Player : Humanoid
     {
         base.Awake();
         m_skills = GetComponent<Skills>();
-        s_players.Add(this);
     }
-    protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
+    private void OnDestroy() { if (m_localPlayer == this) m_localPlayer = null; }
 
     protected override void Update()
     {
@@ -320,7 +310,6 @@ public class Skills : MonoBehaviour
         return m_skillData[type] = new Skill(def);
     }
     public List<Skill> GetSkillList() => m_skillData.Values.ToList();
-    public float GetSkillLevel(SkillType type) => m_skillData.TryGetValue(type, out var s) ? s.m_level : 0f;
 
     public void RaiseSkill(SkillType skillType, float factor = 1f)
     {

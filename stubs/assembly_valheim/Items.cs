@@ -21,7 +21,6 @@ public class StatusEffect : ScriptableObject
     public string m_name = "";
     public float m_ttl;
     internal float m_time;
-    public int NameHash() => name.GetStableHashCode();
     public bool IsDone() => m_ttl > 0f && m_time > m_ttl;
 }
 
@@ -58,7 +57,6 @@ public class HitData
     public DamageTypes m_damage;
     public HitType m_hitType;
     public Vector3 m_point;
-    public Vector3 m_dir;
     public ZDOID m_attacker;
     public float GetTotalDamage() => m_damage.GetTotalDamage();
     public Character GetAttacker() => ZNetScene.instance?.FindInstance(m_attacker)?.GetComponent<Character>();
@@ -96,7 +94,6 @@ public class EffectList
         s_created.AddRange(made);
         return made.ToArray();
     }
-    public bool HasEffects() => m_effectPrefabs.Any(e => e != null && e.m_enabled && e.m_prefab != null);
 }
 
 public class ItemDrop : MonoBehaviour
@@ -117,7 +114,6 @@ public class ItemDrop : MonoBehaviour
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
-            public float m_weight = 1f;
             public float m_food, m_foodStamina, m_foodEitr, m_foodBurnTime, m_foodRegen;
             public StatusEffect m_consumeStatusEffect, m_setStatusEffect, m_equipStatusEffect, m_attackStatusEffect;
             public float m_attackStatusEffectChance;
@@ -236,7 +232,6 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
-    public int NrOfItems() => m_inventory.Count;
     public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
 
     private bool FindEmptySlot(out Vector2i slot)

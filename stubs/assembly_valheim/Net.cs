@@ -73,7 +73,6 @@ public static class ZDOVars
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_lastTime = "lastTime".GetStableHashCode();
-    public static readonly int s_playerID = "playerID".GetStableHashCode();
 }
 
 public class ZDO
@@ -89,10 +88,8 @@ public class ZDO
     public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 p) => m_position = p;
-    public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public bool HasOwner() => m_owner != 0;
 
     private T Get<T>(int key, T d) => m_values.TryGetValue(key, out var v) && v is T t ? t : d;
     public int GetInt(int key, int defaultValue = 0) => Get(key, defaultValue);
@@ -167,7 +164,6 @@ public class ZNetView : MonoBehaviour
 
     public bool IsValid() => m_zdo != null && ZDOMan.instance?.GetZDO(m_zdo.m_uid) == m_zdo;
     public ZDO GetZDO() => m_zdo;
-    public void SetZDO(ZDO zdo) { m_zdo = zdo; if (zdo != null) ZNetScene.instance?.AddInstance(zdo, this); }
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public string GetPrefabName() => Utils.GetPrefabName(gameObject.name);
@@ -192,9 +188,7 @@ public class ZNet : MonoBehaviour
     private void Awake() => instance = this;
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => m_isDedicated;
-    public static bool IsSinglePlayer => instance != null && instance.m_isServer && !instance.m_isDedicated;
     public DateTime GetTime() => m_startTime.AddSeconds(Time.time + m_timeOffset);
-    public double GetTimeSeconds() => (GetTime() - DateTime.MinValue).TotalSeconds;
     /// <summary>Moves the game clock (the world's time passing while nobody is there).</summary>
     public void AddTime(double seconds) => m_timeOffset += seconds;
 }
@@ -203,7 +197,6 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
@@ -211,7 +204,6 @@ public class ZNetScene : MonoBehaviour
     {
         instance = this;
         foreach (var p in m_prefabs) m_namedPrefabs[p.name.GetStableHashCode()] = p;
-        foreach (var p in m_nonNetViewPrefabs) m_namedPrefabs[p.name.GetStableHashCode()] = p;
     }
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());

@@ -216,8 +216,6 @@ public class Terminal : MonoBehaviour
         });
     }
 
-    public static bool IsCheatsEnabled() => m_cheat;
-    public static void ResetCheats() => m_cheat = false;
 
     public void AddString(string text)
     {
@@ -265,7 +263,6 @@ public class Localization
     private static Localization m_instance;
     public static Localization instance => m_instance ??= new Localization();
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
-    private readonly HashSet<TMP_Text> m_cachedTexts = new HashSet<TMP_Text>();
     private string m_language = "English";
 
     /// <summary>The game's own words (English; another language falls back to them).</summary>
@@ -305,7 +302,8 @@ public class Localization
     public string Localize(string text) =>
         text == null ? null : Regex.Replace(text, @"\$([A-Za-z0-9_]+)", m => m_translations.TryGetValue(m.Groups[1].Value, out var w) ? w : "[" + m.Groups[1].Value + "]");
 
-    public void RemoveTextFromCache(TMP_Text text) => m_cachedTexts.Remove(text);
+    /// <summary>Texts are not kept for re-localizing here, so there is nothing to drop.</summary>
+    public void RemoveTextFromCache(TMP_Text text) { }
 }
 
 public class FejdStartup : MonoBehaviour
