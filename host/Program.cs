@@ -23,11 +23,7 @@ for (int i = 0; i < 10; i++) Engine.Frame(0.1f);
 string input;
 while ((input = System.Console.ReadLine()) != null)
 {
-    if (input.Trim().Length > 0)
-    {
-        if (server) Terminal.InitTerminal();
-        (global::Console.instance ?? (Terminal)GameWorld.Root.AddComponent<global::Console>()).TryRunCommand(input);
-    }
+    if (input.Trim().Length > 0) global::Console.instance.TryRunCommand(input);
     Engine.Frame(0.1f);
 }
 GameWorld.End();

@@ -73,6 +73,7 @@ public static class GameWorld
         var game = Root.AddComponent<Game>();
         game.m_playerPrefab = content.PlayerPrefab;
         if (!dedicated) Content.BuildUI(Root, content);
+        else Root.AddComponent<Console>();
         Root.SetActive(true);
         Engine.Frame();
         if (dedicated) return null;
