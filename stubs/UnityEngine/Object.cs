@@ -10,7 +10,6 @@ using System.Reflection;
 namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 
@@ -64,7 +63,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, false, default, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, true, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, true, position, rotation);
-        public static Object Instantiate(Object original) => Clone(original, null, false, default, default);
 
         private static Object Clone(Object original, Transform parent, bool placed, Vector3 position, Quaternion rotation)
         {
@@ -93,22 +91,20 @@ namespace UnityEngine
             return copy;
         }
 
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object
+        /// <summary>The active objects of a type: enabled components on active GameObjects.</summary>
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
             var result = new List<T>();
             foreach (var go in Engine.SceneObjects.ToArray())
             {
-                if (IsNull(go) || (inactive == FindObjectsInactive.Exclude && !go.activeInHierarchy)) continue;
+                if (IsNull(go) || !go.activeInHierarchy) continue;
                 if (go is T t) result.Add(t);
                 foreach (var c in go.m_components)
-                    if (c is T tc && (!(c is Behaviour b) || b.enabled || inactive == FindObjectsInactive.Include)) result.Add(tc);
+                    if (c is T tc && (!(c is Behaviour b) || b.enabled)) result.Add(tc);
             }
             if (sortMode == FindObjectsSortMode.InstanceID) result.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
             return result.ToArray();
         }
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
     }
 
     public sealed class GameObject : Object
@@ -165,7 +161,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => m_components.FirstOrDefault(c => !IsNull(c) && type.IsInstanceOfType(c));
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => m_components.Where(c => !IsNull(c)).OfType<T>().ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -230,8 +225,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();

@@ -33,7 +33,6 @@ public class Character : MonoBehaviour
     public bool IsBlocking() => m_blocking;
     public virtual bool InAttack() => false;
     public virtual bool IsPlayer() => false;
-    public virtual bool IsTamed() => GetComponent<Tameable>()?.IsTamed() ?? false;
     public SEMan GetSEMan() => m_seman;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
 
@@ -131,7 +130,7 @@ public class Humanoid : Character
         if (m_inAttack || m_rightItem == null) return false;
         m_inAttack = true;
         var damage = m_rightItem.m_shared.m_damages;
-        var hit = new HitData { m_damage = damage, m_hitType = IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit, m_point = transform.position };
+        var hit = new HitData { m_damage = damage, m_hitType = IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit };
         hit.SetAttacker(this);
         var wear = m_hovering != null ? m_hovering.GetComponentInParent<WearNTear>() : null;
         if (wear != null) wear.Damage(hit);
@@ -270,8 +269,6 @@ public class Skills : MonoBehaviour
     public class SkillDef
     {
         public SkillType m_skill = SkillType.Swords;
-        public Sprite m_icon;
-        public string m_description = "";
         public float m_increseStep = 1f;
     }
 
@@ -355,26 +352,19 @@ public class VisEquipment : MonoBehaviour
     private void UpdateEquipmentVisuals()
     {
         if (m_currentRightItemHash != m_rightItemHash) SetRightItemVisual(m_rightItemHash);
-        if (m_currentRightBackItemHash != m_rightBackItemHash)
-        {
-            if (m_rightBackItemInstance != null) Destroy(m_rightBackItemInstance);
-            m_currentRightBackItemHash = m_rightBackItemHash;
-            m_rightBackItemInstance = AttachItem(m_rightBackItemHash, m_backTool);
-        }
-        if (m_currentHelmetItemHash != m_helmetItemHash)
-        {
-            if (m_helmetItemInstance != null) Destroy(m_helmetItemInstance);
-            m_currentHelmetItemHash = m_helmetItemHash;
-            m_helmetItemInstance = AttachItem(m_helmetItemHash, m_helmet);
-        }
+        if (m_currentRightBackItemHash != m_rightBackItemHash) Replace(ref m_rightBackItemInstance, ref m_currentRightBackItemHash, m_rightBackItemHash, m_backTool);
+        if (m_currentHelmetItemHash != m_helmetItemHash) Replace(ref m_helmetItemInstance, ref m_currentHelmetItemHash, m_helmetItemHash, m_helmet);
         m_currentHairItemHash = GetHairItem(m_hairItemHash);
     }
 
-    private void SetRightItemVisual(int itemHash)
+    private void SetRightItemVisual(int itemHash) => Replace(ref m_rightItemInstance, ref m_currentRightItemHash, itemHash, m_rightHand);
+
+    /// <summary>Swaps the object shown at a joint for the item of the hash.</summary>
+    private void Replace(ref GameObject instance, ref int current, int hash, Transform joint)
     {
-        if (m_rightItemInstance != null) Destroy(m_rightItemInstance);
-        m_currentRightItemHash = itemHash;
-        m_rightItemInstance = AttachItem(itemHash, m_rightHand);
+        if (instance != null) Destroy(instance);
+        current = hash;
+        instance = AttachItem(hash, joint);
     }
 
     /// <summary>The hair worn: trimmed ("...Helmet") while a helmet is on.</summary>
@@ -403,18 +393,13 @@ public class MaterialMan : MonoBehaviour
 {
     public static MaterialMan instance;
     private MaterialPropertyBlock m_propertyBlock;
-    private readonly List<Renderer> m_renderers = new List<Renderer>();
     private void Awake() => instance = this;
     private void Start() => m_propertyBlock ??= new MaterialPropertyBlock();
 
-    /// <summary>Keeps a character's renderers to give them the shared property block.</summary>
+    /// <summary>Gives a character's renderers the shared property block.</summary>
     public void RegisterRenderers(GameObject gameObject)
     {
-        foreach (var r in gameObject.GetComponentsInChildren<Renderer>(true))
-        {
-            m_renderers.Add(r);
-            r.SetPropertyBlock(m_propertyBlock);
-        }
+        foreach (var r in gameObject.GetComponentsInChildren<Renderer>(true)) r.SetPropertyBlock(m_propertyBlock);
     }
 }
 

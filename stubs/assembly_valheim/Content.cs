@@ -131,9 +131,9 @@ public class Content
         Visual(chest, "floor_2x2_snow", new Vector3(2f, 0.05f, 2f), "Custom/Piece", "snow", Color.white);
         chest.AddComponent<Container>();
         var workbench = PieceObject("piece_workbench", "$piece_workbench", WearNTear.MaterialType.Wood);
-        workbench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
+        workbench.AddComponent<CraftingStation>();
         var extension = PieceObject("piece_workbench_ext1", "$piece_workbench_ext1", WearNTear.MaterialType.Wood);
-        extension.AddComponent<StationExtension>().m_craftingStation = workbench.GetComponent<CraftingStation>();
+        extension.AddComponent<StationExtension>();
         PieceObject("woodwall", "$piece_woodwall", WearNTear.MaterialType.Wood);
         PieceObject("stone_wall_1x1", "$piece_stonewall", WearNTear.MaterialType.Stone);
         PieceObject("woodiron_beam", "$piece_woodironbeam", WearNTear.MaterialType.Iron);

@@ -60,7 +60,6 @@ public static class GameWorld
         Root.SetActive(false);
         var znet = Root.AddComponent<ZNet>();
         znet.m_isServer = true;
-        znet.m_isDedicated = dedicated;
         Root.AddComponent<ZoneSystem>();
         Root.AddComponent<Pathfinding>();
         Root.AddComponent<MaterialMan>();

@@ -14,11 +14,10 @@ public struct DamageTypes
 }
 
 [Serializable]
-public class Attack { public string m_attackAnimation = ""; }
+public class Attack { }
 
 public class StatusEffect : ScriptableObject
 {
-    public string m_name = "";
     public float m_ttl;
     internal float m_time;
     public bool IsDone() => m_ttl > 0f && m_time > m_ttl;
@@ -56,7 +55,6 @@ public class HitData
     }
     public DamageTypes m_damage;
     public HitType m_hitType;
-    public Vector3 m_point;
     public ZDOID m_attacker;
     public float GetTotalDamage() => m_damage.GetTotalDamage();
     public Character GetAttacker() => ZNetScene.instance?.FindInstance(m_attacker)?.GetComponent<Character>();
@@ -147,19 +145,12 @@ public class ItemDrop : MonoBehaviour
         public string m_crafterName = "";
         public bool m_cheated;
         public bool m_equipped;
-        public bool m_pickedUp;
         public Vector2i m_gridPos;
-        public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public SharedData m_shared = new SharedData();
         [NonSerialized] public GameObject m_dropPrefab;
 
         /// <summary>A copy that shares the SharedData, as the game's item copies do.</summary>
-        public ItemData Clone()
-        {
-            var copy = (ItemData)MemberwiseClone();
-            copy.m_customData = new Dictionary<string, string>(m_customData);
-            return copy;
-        }
+        public ItemData Clone() => (ItemData)MemberwiseClone();
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Math.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
         public bool IsEquipable() => m_shared.m_itemType is ItemType.Tool or ItemType.OneHandedWeapon or ItemType.TwoHandedWeapon or ItemType.Helmet or ItemType.Shield or ItemType.Torch or ItemType.Bow or ItemType.Chest or ItemType.Legs or ItemType.Shoulder;
@@ -181,14 +172,11 @@ public class ItemDrop : MonoBehaviour
 
     public ItemData m_itemData = new ItemData();
     public bool m_autoPickup = true;
-    private ZNetView m_nview;
 
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
         if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
             m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject.name));
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("stack", m_itemData.m_stack);
     }
 
     /// <summary>Gives a new world item its world level.</summary>
@@ -197,7 +185,6 @@ public class ItemDrop : MonoBehaviour
     public void SetStack(int stack)
     {
         m_itemData.m_stack = Mathf.Clamp(stack, 1, Math.Max(1, m_itemData.m_shared.m_maxStackSize));
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("stack", m_itemData.m_stack);
     }
 
     /// <summary>Makes a world item of the item's drop prefab carrying this item.</summary>
@@ -285,7 +272,6 @@ public class Inventory
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName;
         item.m_cheated = cheated;
-        item.m_pickedUp = pickedUp;
         item.m_durability = item.GetMaxDurability();
         if (AddItem(item, position) || AddItem(item)) return item;
         if (dropIfFullInv && Player.m_localPlayer != null)

@@ -98,11 +98,8 @@ public class ZDO
     public float GetFloat(string key, float defaultValue = 0f) => GetFloat(key.GetStableHashCode(), defaultValue);
     public long GetLong(int key, long defaultValue = 0L) => Get(key, defaultValue);
     public long GetLong(string key, long defaultValue = 0L) => GetLong(key.GetStableHashCode(), defaultValue);
-    public string GetString(int key, string defaultValue = "") => Get(key, defaultValue);
-    public string GetString(string key, string defaultValue = "") => GetString(key.GetStableHashCode(), defaultValue);
     /// <summary>Bools are kept as ints, 1 for true.</summary>
     public bool GetBool(int key, bool defaultValue = false) => GetInt(key, defaultValue ? 1 : 0) != 0;
-    public bool GetBool(string key, bool defaultValue = false) => GetBool(key.GetStableHashCode(), defaultValue);
     public void Set(int key, int value) => m_values[key] = value;
     public void Set(string key, int value) => Set(key.GetStableHashCode(), value);
     public void Set(int key, float value) => m_values[key] = value;
@@ -110,9 +107,6 @@ public class ZDO
     public void Set(int key, long value) => m_values[key] = value;
     public void Set(string key, long value) => Set(key.GetStableHashCode(), value);
     public void Set(int key, bool value) => Set(key, value ? 1 : 0);
-    public void Set(string key, bool value) => Set(key.GetStableHashCode(), value);
-    public void Set(int key, string value) => m_values[key] = value;
-    public void Set(string key, string value) => Set(key.GetStableHashCode(), value);
 }
 
 public class ZDOMan
@@ -136,7 +130,6 @@ public class ZDOMan
     }
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.TryGetValue(id, out var z) ? z : null;
     public void DestroyZDO(ZDO zdo) { if (zdo != null) m_objectsByID.Remove(zdo.m_uid); }
-    public int Count => m_objectsByID.Count;
 }
 
 public class ZNetView : MonoBehaviour
@@ -166,12 +159,10 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
-    public string GetPrefabName() => Utils.GetPrefabName(gameObject.name);
 }
 
 public class World
 {
-    public string m_name = "StandInWorld";
     public long m_uid;
 }
 
@@ -180,14 +171,12 @@ public class ZNet : MonoBehaviour
     public static ZNet instance;
     public static World World { get; set; }
     internal bool m_isServer = true;
-    internal bool m_isDedicated;
     /// <summary>Game time at the start of the world; the game clock adds the engine's time.</summary>
     internal DateTime m_startTime = new DateTime(2020, 1, 1);
     internal double m_timeOffset;
 
     private void Awake() => instance = this;
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => m_isDedicated;
     public DateTime GetTime() => m_startTime.AddSeconds(Time.time + m_timeOffset);
     /// <summary>Moves the game clock (the world's time passing while nobody is there).</summary>
     public void AddTime(double seconds) => m_timeOffset += seconds;

@@ -31,8 +31,8 @@ public class PieceTable : MonoBehaviour
     public List<GameObject> m_pieces = new List<GameObject>();
 }
 
-public class CraftingStation : MonoBehaviour { public string m_name = ""; }
-public class StationExtension : MonoBehaviour { public CraftingStation m_craftingStation; }
+public class CraftingStation : MonoBehaviour { }
+public class StationExtension : MonoBehaviour { }
 public class Floating : MonoBehaviour { }
 
 public class WearNTear : MonoBehaviour
@@ -238,20 +238,18 @@ public class PrivateArea : MonoBehaviour
 {
     public float m_radius = 10f;
     public long m_ownerID;
-    public List<long> m_permitted = new List<long>();
-    public bool m_enabled = true;
     public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
     private void Awake() => m_allAreas.Add(this);
     private void OnDestroy() => m_allAreas.Remove(this);
 
-    /// <summary>False where an active ward that does not permit the local player covers the point.</summary>
+    /// <summary>False where a ward that the local player does not own covers the point.</summary>
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
     {
         long me = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
         foreach (var area in m_allAreas)
         {
-            if (area == null || !area.m_enabled || Vector3.Distance(area.transform.position, point) > area.m_radius + radius) continue;
-            if (area.m_ownerID != me && !area.m_permitted.Contains(me)) return false;
+            if (area == null || Vector3.Distance(area.transform.position, point) > area.m_radius + radius) continue;
+            if (area.m_ownerID != me) return false;
         }
         return true;
     }

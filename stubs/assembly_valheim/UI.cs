@@ -177,7 +177,6 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
     }
 
@@ -231,7 +230,7 @@ public class Terminal : MonoBehaviour
         AddString(text);
         if (!commands.TryGetValue(args[0].ToLowerInvariant(), out var command)) { AddString("Unknown command: " + args[0]); return; }
         if (command.IsCheat && !m_cheat) { AddString($"'{command.Command}' is a cheat: type devcommands first."); return; }
-        command.Action(new ConsoleEventArgs { Args = args, FullLine = text, Context = this });
+        command.Action(new ConsoleEventArgs { Args = args, Context = this });
     }
 }
 
