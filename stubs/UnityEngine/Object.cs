@@ -67,28 +67,11 @@ namespace UnityEngine
         private static Object Clone(Object original, Transform parent, bool placed, Vector3 position, Quaternion rotation)
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject source = original is GameObject g ? g : original is Component c ? c.gameObject : null;
-            if (source == null)
-            {
-                var copy = original.CloneAsset();
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
+            GameObject source = original is GameObject g ? g : ((Component)original).gameObject;
             GameObject clone = Cloner.CloneHierarchy(source, parent, placed, position, rotation);
             if (original is GameObject) return clone;
             int index = source.m_components.IndexOf((Component)original);
             return clone.m_components[index];
-        }
-
-        /// <summary>A copy of a non-scene object (material, mesh, texture, sprite).</summary>
-        internal virtual Object CloneAsset() => (Object)MemberwiseCloneWithId();
-        private object MemberwiseCloneWithId()
-        {
-            var copy = (Object)Activator.CreateInstance(GetType(), true);
-            foreach (var f in Cloner.AllFields(GetType()))
-                if (f.Name != nameof(m_instanceId) && f.DeclaringType != typeof(Object)) f.SetValue(copy, f.GetValue(this));
-            copy.m_name = m_name;
-            return copy;
         }
 
         /// <summary>The active objects of a type: enabled components on active GameObjects.</summary>

@@ -41,7 +41,6 @@ namespace UnityEngine
             m_keywords = new HashSet<string>(source.m_keywords);
             m_properties = new HashSet<string>(source.m_properties);
         }
-        internal override Object CloneAsset() => new Material(this);
 
         public bool HasProperty(string n) => m_properties.Contains(n);
         public bool HasColor(string n) => m_properties.Contains(n);
@@ -152,20 +151,13 @@ namespace UnityEngine
         internal Color[] m_pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height, format, mipChain, false) { }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear)
-        {
-            this.format = format;
-            Reinitialize(width, height);
-        }
-        public TextureFormat format { get; private set; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) => Reinitialize(width, height);
         public bool Reinitialize(int w, int h) { width = w; height = h; m_pixels = new Color[Math.Max(0, w * h)]; return true; }
         public Color[] GetPixels() => (Color[])m_pixels.Clone();
         public void SetPixels(Color[] pixels) { if (pixels.Length == m_pixels.Length) m_pixels = (Color[])pixels.Clone(); }
         public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = c; }
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         /// <summary>Copies pixels from the active render texture.</summary>
         public void ReadPixels(Rect source, int destX, int destY)
         {
@@ -174,20 +166,15 @@ namespace UnityEngine
                 for (int x = 0; x < (int)source.width; x++)
                     SetPixel(destX + x, destY + y, src != null ? src.GetPixel((int)source.x + x, (int)source.y + y) : Color.clear);
         }
-        internal override Object CloneAsset() { var t = new Texture2D(width, height, format, false); t.m_pixels = (Color[])m_pixels.Clone(); return t; }
     }
 
     public class RenderTexture : Texture
     {
         internal Color[] m_pixels;
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; m_pixels = new Color[width * height]; }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { }
         public static RenderTexture active { get; set; }
         public static RenderTexture GetTemporary(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) => new RenderTexture(width, height, depth);
-        public static RenderTexture GetTemporary(int width, int height, int depth) => new RenderTexture(width, height, depth);
         public static void ReleaseTemporary(RenderTexture temp) { }
-        public bool Create() => true;
-        public void Release() { }
         internal Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? m_pixels[y * width + x] : Color.clear;
     }
 

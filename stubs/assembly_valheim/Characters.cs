@@ -515,7 +515,7 @@ public class Tameable : MonoBehaviour
     public string GetHoverText()
     {
         var c = GetComponent<Character>();
-        string text = Localization.instance?.Localize(c != null ? c.m_name : name) ?? name;
+        string text = Localization.instance.Localize(c != null ? c.m_name : name);
         if (IsTamed()) return text + " ( $hud_tame )";
         return text + (IsHungry() ? " ( $hud_tamehungry )" : " ( $hud_tameinprogress )");
     }

@@ -58,8 +58,7 @@ public static class GameWorld
         ZNet.World = new World { m_uid = worldUid };
         Root = new GameObject("_GameMain");
         Root.SetActive(false);
-        var znet = Root.AddComponent<ZNet>();
-        znet.m_isServer = true;
+        Root.AddComponent<ZNet>();
         Root.AddComponent<ZoneSystem>();
         Root.AddComponent<Pathfinding>();
         Root.AddComponent<MaterialMan>();

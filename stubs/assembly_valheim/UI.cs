@@ -66,7 +66,7 @@ public class MessageHud : MonoBehaviour
     private void Awake() => instance = this;
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
     {
-        string shown = Localization.instance != null ? Localization.instance.Localize(text) : text;
+        string shown = Localization.instance.Localize(text);
         m_messages.Add(amount > 0 ? $"{shown} x{amount}" : shown);
         Debug.Log($"[Message:{type}] {m_messages[m_messages.Count - 1]}");
     }
