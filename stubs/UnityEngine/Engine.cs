@@ -1,5 +1,5 @@
 // Stand-in of the engine's (Unity's) player loop, which the host and the tests call: Time, Awake on
-// creation, Start before the first Update, Update and LateUpdate on active behaviours, coroutines,
+// creation, Start before the first Update, Update on active behaviours, coroutines,
 // deferred Destroy and OnDestroy. Also Debug and Random.
 using System;
 using System.Collections.Generic;
@@ -28,7 +28,6 @@ namespace UnityEngine
             foreach (var b in behaviours) if (Live(b)) Call(b, "Update");
             foreach (var c in Coroutines.ToArray()) c.Step();
             Coroutines.RemoveAll(c => c.m_done);
-            foreach (var b in behaviours) if (Live(b)) Call(b, "LateUpdate");
             Input.EndFrame();
             foreach (var p in PendingDestroy.ToArray())
                 if (p.at <= Time.time) { PendingDestroy.Remove(p); p.obj.DestroyNow(); }
@@ -67,11 +66,7 @@ namespace UnityEngine
         {
             var m = Find(c.GetType(), name);
             if (m == null) return;
-            try
-            {
-                var result = m.Invoke(c, null);
-                if (result is System.Collections.IEnumerator routine && c is MonoBehaviour mb) mb.StartCoroutine(routine);
-            }
+            try { m.Invoke(c, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
@@ -80,16 +75,11 @@ namespace UnityEngine
             if (!(c is Behaviour b) || b.m_awoken) return;
             b.m_awoken = true;
             Call(b, "Awake");
-            if (!Object.IsNull(b) && b.enabled && b.gameObject.activeInHierarchy) Call(b, "OnEnable");
         }
 
         internal static void CallOnDestroy(Behaviour b)
         {
-            if (b.m_awoken && !b.m_destroyed)
-            {
-                if (b.enabled && b.gameObject.activeInHierarchy) Call(b, "OnDisable");
-                Call(b, "OnDestroy");
-            }
+            if (b.m_awoken && !b.m_destroyed) Call(b, "OnDestroy");
         }
 
         internal static void OnActiveChanged(GameObject go, bool wasActive)

@@ -97,7 +97,6 @@ namespace UnityEngine
         internal bool m_persistent;
         private Transform m_transform;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -126,14 +125,6 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
-            if (type == typeof(RectTransform) && !(m_transform is RectTransform))
-            {
-                var rt = new RectTransform();
-                rt.TakeOver(m_transform);
-                m_components[0] = rt;
-                m_transform = rt;
-                return rt;
-            }
             var c = (Component)Activator.CreateInstance(type, true);
             c.m_gameObject = this;
             m_components.Add(c);
@@ -160,32 +151,18 @@ namespace UnityEngine
             foreach (var c in go.m_components) if (!IsNull(c) && c is T t) list.Add(t);
             foreach (var child in go.transform.m_children.ToArray()) Collect(child.gameObject, includeInactive, list);
         }
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive)
+        public T GetComponentInParent<T>()
         {
             for (var t = transform; t != null; t = t.parent)
             {
                 var c = t.gameObject.GetComponent<T>();
-                if (c != null && (includeInactive || t.gameObject.activeInHierarchy)) return c;
+                if (c != null && t.gameObject.activeInHierarchy) return c;
             }
             return default;
         }
 
-        /// <summary>Finds an active object by name, or by a path of names from a root object.</summary>
-        public static GameObject Find(string name)
-        {
-            string[] parts = name.TrimStart('/').Split('/');
-            foreach (var go in Engine.SceneObjects.ToArray())
-            {
-                if (IsNull(go) || !go.activeInHierarchy || go.name != parts[parts.Length - 1]) continue;
-                if (parts.Length == 1) return go;
-                var t = go.transform;
-                bool match = true;
-                for (int i = parts.Length - 2; i >= 0 && match; i--) { t = t.parent; match = t != null && t.name == parts[i]; }
-                if (match && (!name.StartsWith("/") || t.parent == null)) return go;
-            }
-            return null;
-        }
+        /// <summary>Finds an active object by name.</summary>
+        public static GameObject Find(string name) => Engine.SceneObjects.FirstOrDefault(go => !IsNull(go) && go.activeInHierarchy && go.name == name);
 
         internal override void DestroyNow()
         {
@@ -206,14 +183,12 @@ namespace UnityEngine
         public Transform transform => m_gameObject?.transform;
         public override string name { get => m_gameObject?.name ?? ""; set { if (m_gameObject != null) m_gameObject.name = value; } }
 
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
 
         internal override void DestroyNow()
         {
@@ -227,13 +202,8 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        private bool m_enabled = true;
         internal bool m_awoken, m_started;
-        public bool enabled
-        {
-            get => m_enabled;
-            set { if (m_enabled == value) return; m_enabled = value; if (m_awoken && gameObject.activeInHierarchy) Engine.Call(this, value ? "OnEnable" : "OnDisable"); }
-        }
+        public bool enabled { get; set; } = true;
     }
 
     public class MonoBehaviour : Behaviour

@@ -38,15 +38,6 @@ namespace UnityEngine
         }
         private static float Div(float a, float b) => b == 0f ? a : a / b;
 
-        internal void TakeOver(Transform old)
-        {
-            m_gameObject = old.m_gameObject;
-            m_parent = old.m_parent;
-            if (m_parent != null) m_parent.m_children[m_parent.m_children.IndexOf(old)] = this;
-            foreach (var c in old.m_children) { c.m_parent = this; m_children.Add(c); }
-            m_localPosition = old.m_localPosition; m_localRotation = old.m_localRotation; m_localScale = old.m_localScale;
-        }
-
         public int GetSiblingIndex() => m_parent?.m_children.IndexOf(this) ?? 0;
         public void SetSiblingIndex(int index)
         {
