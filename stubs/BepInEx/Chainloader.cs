@@ -90,14 +90,6 @@ namespace BepInEx.Bootstrap
             }
         }
 
-        /// <summary>Forgets the loaded plug-ins and destroys the manager object.</summary>
-        public static void Reset()
-        {
-            PluginInfos.Clear();
-            if (ManagerObject != null) UnityEngine.Object.DestroyImmediate(ManagerObject);
-            ManagerObject = null;
-        }
-
         /// <summary>"valheim.exe" and "valheim.x86_64" both name the process "valheim".</summary>
         private static bool SameProcess(string a, string b) =>
             string.Equals(Path.GetFileNameWithoutExtension(a), Path.GetFileNameWithoutExtension(b), StringComparison.OrdinalIgnoreCase);

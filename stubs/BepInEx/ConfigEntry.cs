@@ -77,7 +77,7 @@ namespace BepInEx.Configuration
                 if (EqualityComparer<T>.Default.Equals(m_value, value)) return;
                 m_value = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.OnSettingChanged();
             }
         }
 
@@ -90,7 +90,6 @@ namespace BepInEx.Configuration
 
         public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
 
         protected static string Format(object value) => Convert.ToString(value, CultureInfo.InvariantCulture);
@@ -111,23 +110,6 @@ namespace BepInEx.Configuration
 
         public override object Clamp(object value) =>
             MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() => $"# Acceptable value range: From {Format(MinValue)} to {Format(MaxValue)}";
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
-            AcceptableValues = acceptableValues;
-        }
-
-        public virtual T[] AcceptableValues { get; }
-
-        /// <summary>A value not in the list becomes the first one.</summary>
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
-        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(v => Format(v)));
     }
 }

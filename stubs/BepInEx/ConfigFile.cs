@@ -26,16 +26,9 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public int Count => m_entries.Count;
-        public ICollection<ConfigDefinition> Keys => m_entries.Keys;
-        public ConfigEntryBase this[ConfigDefinition key] => m_entries[key];
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
+        public ConfigEntryBase this[string section, string key] => m_entries[new ConfigDefinition(section, key)];
 
         public bool ContainsKey(ConfigDefinition key) => m_entries.ContainsKey(key);
-        public bool Remove(ConfigDefinition key) => m_entries.Remove(key);
-        public void Clear() => m_entries.Clear();
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>
             Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
@@ -108,9 +101,8 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, text.ToString());
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry)
+        internal void OnSettingChanged()
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
             if (SaveOnConfigSet) Save();
         }
 
@@ -151,12 +143,5 @@ namespace BepInEx.Configuration
         public AcceptableValueBase AcceptableValues { get; }
         public object[] Tags { get; }
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
-    }
-
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-
-        public ConfigEntryBase ChangedSetting { get; }
     }
 }

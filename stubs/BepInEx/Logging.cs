@@ -3,7 +3,7 @@ using System;
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { None, Fatal, Error, Warning, Message, Info, Debug }
+    public enum LogLevel { Error, Warning, Info }
 
     public class ManualLogSource
     {
@@ -20,10 +20,7 @@ namespace BepInEx.Logging
 
     public static class Logger
     {
-        /// <summary>Where every log line goes; the console by default, redirected by the host or tests.</summary>
-        public static Action<string> Sink = Console.WriteLine;
-
-        /// <summary>Raised with every line written, after the sink.</summary>
+        /// <summary>Raised with every line written to the console.</summary>
         public static event Action<string> LogWritten;
 
         internal static readonly ManualLogSource Internal = new ManualLogSource("BepInEx");
@@ -32,7 +29,7 @@ namespace BepInEx.Logging
 
         internal static void Write(string line)
         {
-            Sink?.Invoke(line);
+            Console.WriteLine(line);
             LogWritten?.Invoke(line);
         }
     }

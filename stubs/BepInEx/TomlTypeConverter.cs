@@ -51,8 +51,6 @@ namespace BepInEx.Configuration
         public static object ConvertToValue(string value, Type valueType) =>
             (GetConverter(valueType) ?? throw new InvalidOperationException($"Cannot convert to type {valueType}")).ConvertToObject(value, valueType);
 
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
-
         public static TypeConverter GetConverter(Type valueType)
         {
             if (valueType == null) throw new ArgumentNullException(nameof(valueType));
@@ -136,16 +134,12 @@ namespace BepInEx.Configuration
 
         /// <summary>The main key went down this frame while every modifier is held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-        /// <summary>The main key and every modifier are held.</summary>
-        /// <summary>The main key went up this frame while every modifier is held.</summary>
         private bool ModifiersHeld() => Modifiers.All(Input.GetKey);
 
         public bool Equals(KeyboardShortcut other) =>
             MainKey == other.MainKey && Modifiers.Count() == other.Modifiers.Count() && !Modifiers.Except(other.Modifiers).Any();
         public override bool Equals(object obj) => obj is KeyboardShortcut other && Equals(other);
         public override int GetHashCode() => Modifiers.Aggregate((int)MainKey, (h, k) => h ^ ((int)k * 397));
-        public static bool operator ==(KeyboardShortcut a, KeyboardShortcut b) => a.Equals(b);
-        public static bool operator !=(KeyboardShortcut a, KeyboardShortcut b) => !a.Equals(b);
         public override string ToString() => Serialize();
     }
 }
