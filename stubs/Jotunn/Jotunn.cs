@@ -141,7 +141,6 @@ namespace Jotunn.Entities
         public GameObject PiecePrefab { get; }
         public Piece Piece { get; }
         public string PieceTable { get; }
-        internal PieceConfig Config { get; }
 
         /// <summary>Clones the game's prefab under the new name and sets its piece from the config.</summary>
         public CustomPiece(string name, string baseName, PieceConfig config)
@@ -151,7 +150,6 @@ namespace Jotunn.Entities
             PiecePrefab = PrefabManager.Instance.CreateClonedPrefab(name, vanilla);
             Piece = PiecePrefab.GetComponent<Piece>();
             PieceTable = config.PieceTable;
-            Config = config;
             config.Apply(PiecePrefab);
         }
     }
@@ -220,11 +218,9 @@ namespace Jotunn.Managers
 
         internal void RegisterAll(ZNetScene scene) { foreach (var p in m_pieces) Register(scene, p); }
 
-        /// <summary>Puts the piece into its piece table and the game's prefabs; its station and
-        /// requirements are looked up again in this world's prefabs.</summary>
+        /// <summary>Puts the piece into its piece table and the game's prefabs.</summary>
         private static void Register(ZNetScene scene, CustomPiece piece)
         {
-            piece.Config.Apply(piece.PiecePrefab);
             var named = (Dictionary<int, GameObject>)AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs").GetValue(scene);
             if (!scene.m_prefabs.Contains(piece.PiecePrefab)) scene.m_prefabs.Add(piece.PiecePrefab);
             named[piece.PiecePrefab.name.GetStableHashCode()] = piece.PiecePrefab;
