@@ -57,7 +57,7 @@ public class Content
     private ItemDrop Item(string name, string token, ItemDrop.ItemData.ItemType type, int maxStack, Skills.SkillType skill = Skills.SkillType.Swords)
     {
         var go = Prefab(name, LayerMask.NameToLayer("item"), typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(ItemDrop));
-        var attach = Visual(go, "attach", new Vector3(0.2f, 0.2f, 0.2f), "Standard", name + "_attach", Color.white);
+        Visual(go, "attach", new Vector3(0.2f, 0.2f, 0.2f), "Standard", name + "_attach", Color.white);
         Visual(go, "model", new Vector3(0.3f, 0.2f, 0.3f), "Standard", name, new Color(0.9f, 0.7f, 0.2f));
         var drop = go.GetComponent<ItemDrop>();
         drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData
