@@ -374,6 +374,13 @@ namespace Tests
                 Engine.Run(6f);
                 Assert.Equal(0f, again.GetFloat(H));
                 Assert.Equal(lines, GameFixture.Log.Count(l => l.Contains("One-time world repair")));
+
+                // A dedicated server has no local player and repairs all the same.
+                GameWorld.End();
+                GameWorld.Start(GameFixture.Root, true, null, uid + 1);
+                var served = Nest(10f, 0f);
+                Engine.Run(6f);
+                Assert.Equal(40f, served.GetFloat(H));
             }
             finally
             {

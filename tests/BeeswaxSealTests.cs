@@ -75,8 +75,10 @@ namespace Tests
             Assert.Equal(2, Wax(p));
 
             int sounds = EffectList.s_created.Count;
+            Zdo(wall).SetOwner(99L);
             Assert.False(p.StartAttack(null, false));
             Assert.True(Sealed(wall));
+            Assert.True(Zdo(wall).IsOwner());
             Assert.Equal(1, Wax(p));
             Assert.Equal(new Color(0.57f, 0.525f, 0.36f), Mat(wall).color);
             Assert.Contains(EffectList.s_created.Skip(sounds), fx => fx.name.StartsWith("sfx_build_hoe"));

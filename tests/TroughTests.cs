@@ -103,6 +103,25 @@ namespace Tests
             Assert.Single(table.m_pieces, p => p.name == "piece_lanrorio_trough");
         }
 
+        [Fact]
+        public void MeshPastSixteenBitIndicesKeepsItsTriangles()
+        {
+            const int count = 65537;
+            string path = Path.Combine(Path.GetDirectoryName(Mod.GetType().Assembly.Location), "assets", "big.mesh");
+            using (var w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write("CTM1".ToCharArray()); w.Write(count); w.Write(3);
+                for (int i = 0; i < count * 8; i++) w.Write(i < count * 3 ? (float)(i / 3) : 0f);
+                foreach (int i in new[] { 0, 1, count - 1 }) w.Write(i);
+            }
+            try
+            {
+                var mesh = (Mesh)ModType("MeshBlob").GetMethod("LoadMesh", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { "big.mesh" });
+                Assert.Equal(new[] { 0, 1, count - 1 }, mesh.triangles);
+            }
+            finally { File.Delete(path); }
+        }
+
         // Job 2
         [Fact]
         public void BowlShowsOneStrippedCopyPerFourItemsLaidOutTheSameWay()

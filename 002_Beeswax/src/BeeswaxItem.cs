@@ -639,7 +639,7 @@ namespace Beeswax
                 return Sprite.Create(
                     texture,
                     new Rect(0, 0, texture.width, texture.height),
-                    new Vector2(texture.width * 0.5f, texture.height * 0.5f),
+                    new Vector2(0.5f, 0.5f),
                     pixelsPerUnit);
             }
         }
@@ -724,7 +724,7 @@ namespace Beeswax
             return Sprite.Create(
                 texture,
                 new Rect(0, 0, width, height),
-                source.pivot,
+                new Vector2(source.pivot.x / width, source.pivot.y / height),
                 source.pixelsPerUnit);
         }
 

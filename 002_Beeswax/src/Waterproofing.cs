@@ -127,6 +127,8 @@ internal static class Waterproofing
         // Wax is removed before the flag is set; the visual is applied at once rather than waiting
         // for the next wear update.
         inventory.RemoveItem(item, 1);
+        // Ownership is taken before writing so the flag is the value that spreads over the network.
+        view.ClaimOwnership();
         view.GetZDO().Set(SealedKey, 1);
         StructureVisuals.Apply(wear);
         ApplySound.PlayAt(wear.transform.position);

@@ -14,7 +14,7 @@ namespace Beeswax
     /// default maximum on every wild beehive whose stored health is zero,
     /// negative or not a finite number. It also removes rogue Beeswax objects.
     /// A PlayerPrefs flag keyed by world UID ensures it runs once per world
-    /// per client.
+    /// per client. A dedicated server has no local player and does not wait for one.
     /// </summary>
     internal static class WorldRepair
     {
@@ -51,8 +51,8 @@ namespace Beeswax
             yield return new WaitForSeconds(RepairDelaySeconds);
 
             // The pass polls every frame until the local player exists, because the ZDO table and
-            // the scene are not filled in before then.
-            while (Player.m_localPlayer == null)
+            // the scene are not filled in before then. A dedicated server has no local player.
+            while (Player.m_localPlayer == null && !ZNet.instance.IsDedicated())
             {
                 yield return null;
             }

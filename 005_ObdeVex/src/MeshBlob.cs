@@ -61,6 +61,9 @@ namespace ObdeVex
 
                 Mesh m = new Mesh();
                 m.name = Path.GetFileNameWithoutExtension(fileName);
+                // Past 65535 vertices the indices no longer fit the default 16-bit format.
+                if (vCount > 65535)
+                    m.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
                 // Vertices go in before triangles, because Unity rejects indices that point past
                 // the current vertex count.
                 m.vertices = verts;

@@ -271,7 +271,7 @@ namespace Jotunn.Managers
         public Sprite Render(GameObject target)
         {
             var texture = new Texture2D(128, 128) { name = target.name + "_icon" };
-            return Sprite.Create(texture, new Rect(0, 0, 128, 128), new Vector2(64, 64), 100f);
+            return Sprite.Create(texture, new Rect(0, 0, 128, 128), new Vector2(0.5f, 0.5f), 100f);
         }
     }
 }

@@ -119,7 +119,14 @@ namespace UnityEngine
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set { m_vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
-        public int[] triangles { get; set; } = new int[0];
+        public Rendering.IndexFormat indexFormat { get; set; }
+        private int[] m_triangles = new int[0];
+        /// <summary>Indices past 65535 need the 32-bit format; with 16 bits they are refused and the triangles stay as they were.</summary>
+        public int[] triangles
+        {
+            get => m_triangles;
+            set { if (indexFormat == Rendering.IndexFormat.UInt16 && value.Any(i => i > 65535)) Debug.LogError("Mesh.triangles: indices past 65535 need IndexFormat.UInt32"); else m_triangles = value; }
+        }
         public int vertexCount => m_vertices.Length;
         public Bounds bounds { get; set; }
         public void RecalculateBounds()
@@ -195,10 +202,16 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
+        /// <summary>In pixels from the rect's corner; Create takes it as a fraction of the rect.</summary>
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture?.name ?? "" };
+            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture?.name ?? "" };
     }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum IndexFormat { UInt16, UInt32 }
 }

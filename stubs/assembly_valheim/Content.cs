@@ -23,7 +23,7 @@ public class Content
     private static Sprite BlankIcon(string name)
     {
         var tex = new Texture2D(64, 64) { name = name };
-        return Sprite.Create(tex, new Rect(0, 0, 64, 64), new Vector2(32, 32), 100f);
+        return Sprite.Create(tex, new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f), 100f);
     }
 
     private GameObject Prefab(string name, int layer, params System.Type[] components)

@@ -58,7 +58,7 @@ public static class GameWorld
         ZNet.World = new World { m_uid = worldUid };
         Root = new GameObject("_GameMain");
         Root.SetActive(false);
-        Root.AddComponent<ZNet>();
+        Root.AddComponent<ZNet>().m_isDedicated = dedicated;
         Root.AddComponent<ZoneSystem>();
         Root.AddComponent<Pathfinding>();
         Root.AddComponent<MaterialMan>();

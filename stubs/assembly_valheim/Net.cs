@@ -171,12 +171,14 @@ public class ZNet : MonoBehaviour
     public static ZNet instance;
     public static World World { get; set; }
     internal bool m_isServer = true;
+    internal bool m_isDedicated;
     /// <summary>Game time at the start of the world; the game clock adds the engine's time.</summary>
     internal DateTime m_startTime = new DateTime(2020, 1, 1);
     internal double m_timeOffset;
 
     private void Awake() => instance = this;
     public bool IsServer() => m_isServer;
+    public bool IsDedicated() => m_isDedicated;
     public DateTime GetTime() => m_startTime.AddSeconds(Time.time + m_timeOffset);
     /// <summary>Moves the game clock (the world's time passing while nobody is there).</summary>
     public void AddTime(double seconds) => m_timeOffset += seconds;
