@@ -31,11 +31,11 @@ internal static class ApplySound
         {
             // Arguments are built to match whichever Create overload was resolved, passing no
             // parent, scale 1 and variant -1 for the longer forms.
-            ParameterInfo[] params_ = CreateMethod.GetParameters();
+            ParameterInfo[] parameters = CreateMethod.GetParameters();
             object[] args;
-            if (params_.Length >= 6)
+            if (parameters.Length >= 6)
                 args = new object[] { position, Quaternion.identity, null, 1f, -1, ZDOID.None };
-            else if (params_.Length >= 5)
+            else if (parameters.Length >= 5)
                 args = new object[] { position, Quaternion.identity, null, 1f, -1 };
             else
                 args = new object[] { position, Quaternion.identity };

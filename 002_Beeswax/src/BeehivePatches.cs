@@ -30,12 +30,12 @@ internal static class BeehivePatches
 
         try
         {
-            ParameterInfo[] params_ = IncrementPlayerStatMethod.GetParameters();
+            ParameterInfo[] parameters = IncrementPlayerStatMethod.GetParameters();
             object[] args;
             // The stat always goes up by one harvest, and the third argument is passed as false.
-            if (params_.Length >= 3)
+            if (parameters.Length >= 3)
                 args = new object[] { PlayerStatType.BeesHarvested, 1f, false };
-            else if (params_.Length == 2)
+            else if (parameters.Length == 2)
                 args = new object[] { PlayerStatType.BeesHarvested, 1f };
             else
                 args = new object[] { PlayerStatType.BeesHarvested };
@@ -206,13 +206,13 @@ internal static class BeehivePatches
             // limit of 30 gives 30, 30 and 10.
             while (remaining > 0)
             {
-                int counts = Mathf.Min(remaining, maxStack);
+                int count = Mathf.Min(remaining, maxStack);
                 Vector2 offset = Random.insideUnitCircle * 0.5f;
                 // Each stack spawns a quarter unit higher than the last, with a random spread of
                 // half a unit.
                 Vector3 point = hive.m_spawnPoint.position + new Vector3(offset.x, 0.25f * layer, offset.y);
-                BeeswaxItem.Drop(counts, point, Quaternion.identity);
-                remaining -= counts;
+                BeeswaxItem.Drop(count, point, Quaternion.identity);
+                remaining -= count;
                 layer++;
             }
         }
@@ -231,7 +231,7 @@ internal static class BeehivePatches
             int count = nview.GetZDO().GetInt(BeeswaxCountKey, 0);
             if (count <= 0) return;
 
-            string beeswaxName = Localization.instance.Localize("$item_beeswax");
+            string beeswaxName = Localization.instance.Localize(LocalizationSetup.ItemName);
             string beeswaxAmount = $"( {beeswaxName} x {count} )";
 
             int honeyLevel = GetHoneyLevel(__instance);

@@ -121,7 +121,7 @@ namespace Beeswax
                 return item.m_dropPrefab.name == PrefabName;
             }
 
-            return item.m_shared != null && item.m_shared.m_name == "$item_beeswax";
+            return item.m_shared != null && item.m_shared.m_name == LocalizationSetup.ItemName;
         }
 
         /// <summary>
@@ -333,8 +333,8 @@ namespace Beeswax
             data.m_dropPrefab = beeswaxPrefab;
             itemDrop.m_itemData = data;
 
-            shared.m_name = "$item_beeswax";
-            shared.m_description = "$item_beeswax_description";
+            shared.m_name = LocalizationSetup.ItemName;
+            shared.m_description = LocalizationSetup.ItemDescription;
             shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
             shared.m_animationState = ItemDrop.ItemData.AnimationState.OneHanded;
             shared.m_maxStackSize = BeeswaxConfig.GetMaxStack();

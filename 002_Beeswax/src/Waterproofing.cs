@@ -38,11 +38,11 @@ internal static class Waterproofing
         {
             if (holdingBeeswax)
                 return BeeswaxConfig.ShowAlreadyWaxedLabel.Value
-                    ? "[<color=orange>★</color>] " + Localization.instance.Localize("$beeswax_already_waxed")
+                    ? "[<color=orange>★</color>] " + Localization.instance.Localize(LocalizationSetup.AlreadyWaxedLabel)
                     : null;
 
             return BeeswaxConfig.ShowWaxedLabel.Value
-                ? "[<color=orange>★</color>] " + Localization.instance.Localize("$beeswax_sealed")
+                ? "[<color=orange>★</color>] " + Localization.instance.Localize(LocalizationSetup.SealedLabel)
                 : null;
         }
 
@@ -133,7 +133,7 @@ internal static class Waterproofing
         StructureVisuals.Apply(wear);
         ApplySound.PlayAt(wear.transform.position);
         ShowMessage(user, MessageHud.MessageType.Center,
-            Localization.instance.Localize("$beeswax_sealed"));
+            Localization.instance.Localize(LocalizationSetup.SealedLabel));
         user.m_zanim.SetTrigger("interact");
         CleanupAfterApply(user, inventory, item);
 
@@ -188,7 +188,7 @@ internal static class Waterproofing
         StructureVisuals.Revert(wear);
         ApplySound.PlayAt(wear.transform.position);
         ShowMessage(user, MessageHud.MessageType.Center,
-            Localization.instance.Localize("$beeswax_scraped"));
+            Localization.instance.Localize(LocalizationSetup.ScrapedLabel));
         return true;
     }
 
@@ -531,8 +531,8 @@ internal static class Waterproofing
                 return;
 
             string current = HoverTextProperty.GetValue(hoverText) as string ?? string.Empty;
-            string sealedLabel = Localization.instance.Localize("$beeswax_sealed");
-            string alreadyWaxedLabel = Localization.instance.Localize("$beeswax_already_waxed");
+            string sealedLabel = Localization.instance.Localize(LocalizationSetup.SealedLabel);
+            string alreadyWaxedLabel = Localization.instance.Localize(LocalizationSetup.AlreadyWaxedLabel);
             // Skips adding the line if the label is already present, so it is not stacked on each
             // call.
             if (current.Contains(sealedLabel) || current.Contains(alreadyWaxedLabel))

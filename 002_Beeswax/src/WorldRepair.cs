@@ -29,7 +29,7 @@ namespace Beeswax
         /// </summary>
         private const float RepairDelaySeconds = 5f;
 
-        [HarmonyLib.HarmonyPatch(typeof(Game), nameof(Game.Start))]
+        [HarmonyPatch(typeof(Game), nameof(Game.Start))]
         private static class GameStartPatch
         {
             private static void Postfix()
@@ -106,7 +106,7 @@ namespace Beeswax
         /// initialization.
         /// </summary>
         private static readonly int WildBeehiveHash = StringExtensionMethods.GetStableHashCode(WildBeehivePrefabName);
-        private static readonly int BeeswaxHash = StringExtensionMethods.GetStableHashCode("Beeswax");
+        private static readonly int BeeswaxHash = StringExtensionMethods.GetStableHashCode(BeeswaxItem.PrefabName);
         private const string WildBeehivePrefabName = "Beehive";
 
         /// <summary>
@@ -171,13 +171,13 @@ namespace Beeswax
                     continue;
                 }
 
-                var zdore = view.GetZDO();
-                if (zdore == null)
+                var zdo = view.GetZDO();
+                if (zdo == null)
                 {
                     continue;
                 }
 
-                if (TryResetBeehiveHealth(zdore, maxHealth))
+                if (TryResetBeehiveHealth(zdo, maxHealth))
                 {
                     repaired++;
                 }
@@ -250,7 +250,7 @@ namespace Beeswax
                 }
 
                 var go = netView.gameObject;
-                if (Utils.GetPrefabName(go.name) != "Beeswax")
+                if (Utils.GetPrefabName(go.name) != BeeswaxItem.PrefabName)
                 {
                     continue;
                 }
@@ -314,8 +314,8 @@ namespace Beeswax
         // is not ready or the table cannot be read.
         private static HashSet<ZDO> GetAllZdos()
         {
-            var z = ZDOMan.instance;
-            if (z == null)
+            var zdoMan = ZDOMan.instance;
+            if (zdoMan == null)
             {
                 return null;
             }
@@ -324,7 +324,7 @@ namespace Beeswax
             // method returns null and both loops are skipped.
             var byIdField = AccessTools.Field(typeof(ZDOMan), "m_objectsByID");
             if (byIdField != null &&
-                byIdField.GetValue(z) is Dictionary<ZDOID, ZDO> idMap)
+                byIdField.GetValue(zdoMan) is Dictionary<ZDOID, ZDO> idMap)
             {
                 // The values are copied into a new set, so callers can destroy ZDOs while
                 // iterating without changing the dictionary under the loop.
