@@ -47,7 +47,7 @@ namespace MELVINEX.SkillLoss
                 if (PluginConfig.ApplyWorldDeathPenalty.Value)
                 {
                     // Example: a world loss of 10% doubles every per-skill percentage.
-                    worldMultiplier = worldLoss / 5f;
+                    worldMultiplier = worldLoss / PluginConfig.VanillaNormalLoss;
                 }
 
                 if (!_loggedWorldMultiplier)

@@ -93,7 +93,7 @@ namespace MELVINEX.SkillLoss
 
 			// The caller's setting is restored in the finally block, so a failing migration does
 			// not leave auto-save off.
-			bool savePending = config.SaveOnConfigSet;
+			bool saveOnConfigSet = config.SaveOnConfigSet;
 			config.SaveOnConfigSet = false; // no disk write for every single definition below
 
 			try
@@ -140,7 +140,7 @@ namespace MELVINEX.SkillLoss
 			}
 			finally
 			{
-				config.SaveOnConfigSet = savePending;
+				config.SaveOnConfigSet = saveOnConfigSet;
 			}
 		}
 

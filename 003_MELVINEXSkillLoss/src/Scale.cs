@@ -42,7 +42,7 @@ namespace MELVINEX.SkillLoss
             TomlTypeConverter.AddConverter(typeof(Scale), new TypeConverter
             {
                 ConvertToString = (obj, type) => ((Scale)obj).ToString(),
-                ConvertToObject = (str, type) => (object)new Scale(float.Parse(
+                ConvertToObject = (str, type) => new Scale(float.Parse(
                     str.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture)),
             });
         }
