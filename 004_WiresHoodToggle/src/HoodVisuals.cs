@@ -71,19 +71,19 @@ internal static class HoodVisuals
             HelmetToggleAnimation.Cancel(false);
             if (Plugin.ResetOnHeadgearChange.Value)
             {
-                ZNetView? reset = local.GetComponent<ZNetView>();
-                if (reset != null && reset.IsValid() && reset.IsOwner())
+                ZNetView? nview = local.GetComponent<ZNetView>();
+                if (nview != null && nview.IsValid() && nview.IsOwner())
                 {
                     SavedHelmetStates.SetHidden(local.GetPlayerID(), false);
-                    ZDO? resetGameObjectView = reset.GetZDO();
-                    if (resetGameObjectView != null && resetGameObjectView.GetBool(HiddenKey))
+                    ZDO? zdo = nview.GetZDO();
+                    if (zdo != null && zdo.GetBool(HiddenKey))
                     {
-                        resetGameObjectView.Set(HiddenKey, false);
-                        VisEquipment? resetVisual = local.GetComponent<VisEquipment>();
-                        if (resetVisual != null)
+                        zdo.Set(HiddenKey, false);
+                        VisEquipment? vis = local.GetComponent<VisEquipment>();
+                        if (vis != null)
                         {
-                            RefreshHairAndBeard(resetVisual);
-                            Apply(resetVisual, true);
+                            RefreshHairAndBeard(vis);
+                            Apply(vis, true);
                         }
                     }
                 }
