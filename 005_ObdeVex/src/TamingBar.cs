@@ -80,7 +80,7 @@ namespace ObdeVex
         /// s_said is shared by every bar, so only the first layout or failure message is logged.
         /// </summary>
         private static bool s_said;
-        private static bool s_saidHidden;
+        private static bool s_saidProgress;
 
         private Tameable _tameable;
         private GuiBar _bar;
@@ -231,9 +231,9 @@ namespace ObdeVex
                 return -1f; // not being raised - nothing to show
             // Example: taming time 600 s with 150 s left gives 1 - 150/600 = 0.75.
             float progress = Mathf.Clamp01(1f - left / _tameable.m_tamingTime);
-            if (!s_saidHidden)
+            if (!s_saidProgress)
             {
-                s_saidHidden = true;
+                s_saidProgress = true;
                 Plugin.Log.LogInfo("taming bar for " + _tameable.name + ": timeLeft=" + left
                     + " of " + _tameable.m_tamingTime + " -> " + progress.ToString("P0"));
             }

@@ -133,7 +133,7 @@ namespace ObdeVex
 
             // Spread along X in local space with a little jitter and scattered across Z; the
             // later half of the slots sits a little higher. It all follows the trough's rotation.
-            float across = slots == 1 ? 0.5f : (index + 0f) / (slots - 1);
+            float across = slots == 1 ? 0.5f : index / (float)(slots - 1);
             float x = Mathf.Lerp(-InnerHalfX, InnerHalfX, across) + (float)(rng.NextDouble() - 0.5) * 0.08f;
             float z = (float)(rng.NextDouble() - 0.5) * 2f * InnerHalfZ;
 

@@ -76,16 +76,15 @@ namespace ObdeVex
             // gives nothing.
             foreach (KeyValuePair<float, Trough> next in near)
             {
-                ItemDrop from = BaitFrom(ai, next.Value);
-                if (from != null)
-                    return from;
+                ItemDrop bait = BaitFrom(ai, next.Value);
+                if (bait != null)
+                    return bait;
             }
             return null;
         }
 
-        private static ItemDrop BaitFrom(MonsterAI ai, Trough best)
+        private static ItemDrop BaitFrom(MonsterAI ai, Trough trough)
         {
-            Trough trough = best;
             ItemDrop bait = trough.FindBait();
             if (bait != null)
             {

@@ -87,8 +87,8 @@ namespace ObdeVex
 
             // The chest renderer is looked up only to borrow its shader; without it the material
             // would have nothing to copy.
-            Transform chevron = prefab.transform.Find("New/woodchest");
-            MeshRenderer template = chevron == null ? null : chevron.GetComponent<MeshRenderer>();
+            Transform chest = prefab.transform.Find("New/woodchest");
+            MeshRenderer template = chest == null ? null : chest.GetComponent<MeshRenderer>();
             if (template == null)
             {
                 Plugin.Log.LogWarning("chest prefab has no New/woodchest renderer - layout changed");
